@@ -59,9 +59,9 @@ namespace PcPosDll
             set
             {
                 // When the port name changes while the old port is open, the serial connection is
-                // closed so that the next connect opens the new port. When no port was set before,
-                // there is nothing to close.
-                if (_posCommand.ComPortName != value && _posCommand.ComPortName != null && _posCommand.P3500.SerialComm.IsOpen)//reset connection
+                // closed so that the next connect opens the new port. When no port was set or opened
+                // before, there is nothing to close.
+                if (_posCommand.ComPortName != value && _posCommand.ComPortName != null && _posCommand.P3500.SerialComm?.IsOpen == true)//reset connection
                     _posCommand.P3500.SerialComm.Close();
                 _posCommand.ComPortName = value;
             }
@@ -616,7 +616,7 @@ namespace PcPosDll
                 Directory.CreateDirectory(_logPath + "\\..\\");
             // A new instance starts at message version "000" until a SerialNo is set.
             _posCommand = new PcPosCommand { PcPosMessageVersion = "000" };
-            URL = @"https://merchant-portal.example/api/PcPos";
+            URL = Environment.GetEnvironmentVariable("PCPOS_WEBSERVICE_URL") ?? @"https://merchant-portal.example/api/PcPos";
         }
 
         #endregion
@@ -1278,9 +1278,9 @@ namespace PcPosDll
                         _isWaitingForCardInfo = false;
                         _isWaitingForTransaction = true;
                         AutoResetEvent.WaitOne(timeOut);
-                        // After the wait the flags are restored so that polling resumes, even if
-                        // no transaction result arrived in time.
-                        _isWaitingForCardInfo = true;
+                        // After the wait polling resumes, even if no transaction result arrived in
+                        // time, unless StopGettingCardInfo cleared the transaction flag meanwhile.
+                        _isWaitingForCardInfo = _isWaitingForTransaction;
                         _isWaitingForTransaction = false;
                     }
             }, nameof(AsyncCardInfo));
@@ -1330,13 +1330,10 @@ namespace PcPosDll
             {
                 try
                 {
-                    // Clearing the flag ends the polling loop. Setting the transaction flag
-                    // matches the paused state that the loop checks.
+                    // Clearing both flags ends the polling loop, also when it is paused waiting
+                    // for a transaction. The shared static event stays open for every instance.
                     _isWaitingForCardInfo = false;
-                    _isWaitingForTransaction = true;
-                    // Close releases the shared static event. Any later WaitOne or Set on it, from
-                    // any instance, throws ObjectDisposedException.
-                    AutoResetEvent.Close();
+                    _isWaitingForTransaction = false;
                 }
                 catch (Exception ex)
                 {
@@ -1344,7 +1341,7 @@ namespace PcPosDll
                     using (var w = File.AppendText(_logPath))
                         Utility.LogPcPos("Exception Message : " + ex.Message + "\r" + ex.StackTrace, w);
                 }
-                // The abort runs even if closing the event failed, so the inner failure is logged
+                // The abort runs even if clearing the flags failed, so the inner failure is logged
                 // and not rethrown.
                 AbortPcPosOperation();
             }

@@ -284,7 +284,7 @@ namespace PcPosDll
                 {
                     Array.Copy(response, offset * 2, TransDate, 0, 16);
                     var TransDateTime = ByteArrayToInt16Array(TransDate);
-                    Tuple<string, string> dateTime = Utility.GetPersianPosDate(TransDateTime);
+                    Tuple<string, string> dateTime = GetPersianPosDate(TransDateTime);
                     ret.TransactionDate = dateTime.Item1;
                     ret.TransactionTime = dateTime.Item2;
                 }

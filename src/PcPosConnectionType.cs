@@ -1,0 +1,8 @@
+namespace PcPosDll
+{
+    public enum PcPosConnectionType
+    {
+        Lan,
+        Serial
+    }
+}
