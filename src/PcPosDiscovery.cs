@@ -96,9 +96,10 @@ namespace PcPosDll
                         {
                             return _searchClient.Receive(ref currentIpPoint);
                         }, "searchClient.Receive", cancelSearch);
-                        // A false result means cancellation; it is the only normal way out of this
-                        // loop.
-                        if (!searchJob.Wait(cancelSearch))
+                        // A false result means cancellation, and an empty payload means that
+                        // CleanSearchOperation closed the socket under the receive; these are the
+                        // normal ways out of this loop.
+                        if (!searchJob.Wait(cancelSearch) || searchJob.Result.Length == 0)
                             break;
                         // A null payload becomes an empty string, which splits into one empty
                         // field.
