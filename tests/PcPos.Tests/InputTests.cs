@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using PcPosDll;
 using Xunit;
 
@@ -11,13 +12,18 @@ namespace PcPosDll.Tests
     public class InputTests
     {
         [Fact]
-        public void Ip_refuses_empty_and_unparsable_addresses()
+        public void Connection_settings()
         {
             var pos = new PcPosBusiness();
             Assert.Throws<PcPosBadInputException>(() => pos.Ip = "");
             Assert.Throws<PcPosBadInputException>(() => pos.Ip = "300.1.1.1");
             pos.Ip = "127.0.0.1";
             Assert.Equal("127.0.0.1", pos.Ip);
+
+            pos.ComPortName = "/dev/ttyS0";
+            pos.ComPortName = "/dev/ttyS1";
+            Assert.Equal("/dev/ttyS1", pos.ComPortName);
+            Assert.Equal(SerialPort.GetPortNames(), pos.GetSerialPort());
         }
 
         [Fact]

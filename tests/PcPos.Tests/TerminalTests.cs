@@ -145,7 +145,7 @@ namespace PcPosDll.Tests
             pos.ResponseTimeout = new[] { 500, 500, 500 };
             pos.StartGettingCardInfo();
             Assert.True(tapped.Wait(5000));
-            Thread.Sleep(300);
+            Thread.Sleep(500);
             pos.StopGettingCardInfo();
             var requests = _terminal.CardInfoRequests;
             Thread.Sleep(2000);
