@@ -99,7 +99,7 @@ namespace PcPosStubs
             {
                 var read = pending ?? Task.Factory.StartNew(() => TerminalFrame.Read(stream, SerialNo), TaskCreationOptions.LongRunning);
                 pending = null;
-                if (request != null && !read.Wait(due - DateTime.Now > TimeSpan.Zero ? due - DateTime.Now : TimeSpan.Zero))
+                if (request != null && !read.Wait(Math.Max(0, (int)(due - DateTime.Now).TotalMilliseconds)))
                 {
                     pending = read;
                     response = Answer(request);
@@ -142,23 +142,22 @@ namespace PcPosStubs
 
         private static void Write(Stream stream, byte type, string version)
         {
-            var frame = TerminalFrame.Create(type, new byte[0], version == "001" ? "000" : version ?? "000");
+            var frame = TerminalFrame.Create(type, new byte[0], version);
             stream.Write(frame, 0, frame.Length);
         }
 
         /// <summary>Builds the Response frame for a request, in plain data.</summary>
         private byte[] Answer(TerminalFrame request)
         {
-            var version = request.Version == "001" ? "000" : request.Version;
             var data = Encoding.ASCII.GetString(request.Data);
             if (request.Version == "002" && data.StartsWith("0003"))
             {
                 Interlocked.Increment(ref CardInfoRequests);
-                return TerminalFrame.Create(TerminalFrame.Response, Encoding.ASCII.GetBytes(CardNo.Length.ToString().PadLeft(3, ' ') + CardNo), version);
+                return TerminalFrame.Create(TerminalFrame.Response, Encoding.ASCII.GetBytes(CardNo.Length.ToString().PadLeft(3, ' ') + CardNo), request.Version);
             }
             if (request.Version == "002" && data.StartsWith("0001"))
-                return TerminalFrame.Create(TerminalFrame.Response, Encoding.ASCII.GetBytes(Logs(int.Parse(data.Substring(4, 2)), data.Substring(6, 1))), version);
-            return TerminalFrame.Create(TerminalFrame.Response, Sale(request.Data), version);
+                return TerminalFrame.Create(TerminalFrame.Response, Encoding.ASCII.GetBytes(Logs(int.Parse(data.Substring(4, 2)), data.Substring(6, 1))), request.Version);
+            return TerminalFrame.Create(TerminalFrame.Response, Sale(request.Data), request.Version);
         }
 
         /// <summary>
@@ -184,6 +183,7 @@ namespace PcPosStubs
                 : value > Balance ? "51" : "00";
             var optional = processingCode == "170000" && options.ContainsKey(3) ? options[3].Split(',')[0]
                 : options.GetValueOrDefault(2, "");
+            var card = Masked();
             var now = DateTime.Now;
             var calendar = new PersianCalendar();
             string transactionNo;
@@ -192,7 +192,7 @@ namespace PcPosStubs
                 transactionNo = (_transactions.Count + 1).ToString("000000");
                 _transactions.Insert(0, new[]
                 {
-                    responseCode, amount, Masked(), transactionNo, transactionNo.PadLeft(12, '0'),
+                    responseCode, amount, card, transactionNo, transactionNo.PadLeft(12, '0'),
                     string.Format("{0:0000}/{1:00}/{2:00}", calendar.GetYear(now), calendar.GetMonth(now), calendar.GetDayOfMonth(now)),
                     now.ToString("HH:mm:ss", CultureInfo.InvariantCulture)
                 });
@@ -202,7 +202,7 @@ namespace PcPosStubs
                 (short)calendar.GetYear(now), (short)calendar.GetMonth(now), (short)calendar.GetDayOfWeek(now), (short)calendar.GetDayOfMonth(now),
                 (short)now.Hour, (short)now.Minute, (short)now.Second, (short)now.Millisecond
             };
-            var fields = Field(responseCode, 4) + Field(amount, 13) + Field(Masked(), 17) + Field(processingCode, 7) + Field(transactionNo, 7) + Field("", 6);
+            var fields = Field(responseCode, 4) + Field(amount, 13) + Field(card, 17) + Field(processingCode, 7) + Field(transactionNo, 7) + Field("", 6);
             var bytes = new List<byte>(Encoding.Unicode.GetBytes(fields));
             foreach (var part in date)
                 bytes.AddRange(BitConverter.GetBytes(part));

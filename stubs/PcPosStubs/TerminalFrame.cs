@@ -44,8 +44,13 @@ namespace PcPosStubs
             return frame;
         }
 
+        /// <summary>
+        /// Builds a frame with plain data: the terminal answers in plain frames, so a "001" frame
+        /// (or one whose version could not be read) is answered as "000".
+        /// </summary>
         public static byte[] Create(byte type, byte[] data, string version)
         {
+            version = version == null || version == "001" ? "000" : version;
             var frame = new List<byte> { 0x02 };
             frame.AddRange(Encoding.ASCII.GetBytes((data.Length + 6).ToString().PadLeft(3, ' ')));
             frame.AddRange(Encoding.ASCII.GetBytes(version));
