@@ -185,6 +185,7 @@ namespace PcPosDll.Tests
             var before = (_terminal.Requests, _terminal.Eots);
             var job = pos.AsyncSaleTransaction();
             WaitForRequest(before.Requests);
+            Thread.Sleep(1000); // let the library read the ACK and wait for the response
 
             Assert.Equal(FrameExchangeResponse.Success, pos.AbortPcPosOperation());
             Assert.Equal(2, job.Result.PcPosStatusCode);
