@@ -237,7 +237,7 @@ namespace PcPosDll
                     // Rules: at most 12 characters, parses as a long, greater than zero.
                     // "000000005000" is accepted, "0" and "-5" are rejected. Every rejection is
                     // logged and rethrown.
-                    if (value.Length > 12)
+                    if (value?.Length > 12)
                         throw new PcPosBadInputException(ResourceSet.GetString("BigAmountException"));//Big Amount
                     if (string.IsNullOrEmpty(value))
                         throw new PcPosBadInputException(ResourceSet.GetString("EmptyAmountException"));//Empty Amount
@@ -894,8 +894,9 @@ namespace PcPosDll
             // value while a transaction runs.
             if (_isInProgress)
                 return false;
+            // An index of zero or below refuses the whole list, and Field1 keeps its old value.
             if (multiMerchantValue.Exists(mmpd => mmpd.Index <= 0))
-                valid = false;
+                return false;
             try
             {
                 switch (multiMerchantMode)
@@ -1269,9 +1270,9 @@ namespace PcPosDll
             {
                 // The loop polls the terminal with SyncCardInfo for as long as the static flag
                 // stays set. StopGettingCardInfo clears it, and the loop exits after the call in
-                // flight returns. A null result from SyncCardInfo would throw inside the job.
+                // flight returns. A null result from SyncCardInfo is no tap, and polling goes on.
                 while (_isWaitingForCardInfo)
-                    if (SyncCardInfo().PcPosStatusCode == 4) //Card tap
+                    if (SyncCardInfo()?.PcPosStatusCode == 4) //Card tap
                     {
                         // The flags are flipped before waiting, because SignalAutoResetEvent only
                         // sets the event while a transaction is awaited and card info is not.
@@ -1981,17 +1982,8 @@ namespace PcPosDll
                     Console.WriteLine(ex.ToString());
                     using (var w = File.AppendText(_logPath))
                         Utility.LogPcPos("Exception Message : " + ex.Message + "\r" + ex.StackTrace, w);
-                    // Exceptions here are reported through OnSaleResult with status 5.
-                    OnSaleResult?.Invoke(this, new PosResult
-                    {
-                        Amount = Amount,
-                        ApprovalCode = "",
-                        CardNo = "",
-                        Merchant = "",
-                        PcPosStatusCode = 5,
-                        TransactionDate = Utility.GetPersianPcDate(),
-                        TransactionTime = Utility.GetPersianPcTime()
-                    });
+                    // Exceptions here are reported through OnLogResult with status 5 and an empty list.
+                    OnLogResult?.Invoke(this, new PosLogsResult(new List<PosLogResult>()) { PcPosStatusCode = 5 });
                     return null;
                 }
             }, nameof(AsyncLastTransactions));

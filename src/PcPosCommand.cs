@@ -295,17 +295,13 @@ namespace PcPosDll
                             TransactionDate = Utility.GetPersianPcDate(),
                             TransactionTime = Utility.GetPersianPcTime()
                         };
-                        // The Eot after a client cancel is sent only when a handler is attached.
-                        // Without a handler, the terminal is not told to end the session before
-                        // the stream is disposed.
-                        if (OnTransactionResult != null)
-                        {
-                            OnTransactionResult.Invoke(this, posResult);
-                            if (responseJob.Result.Item1 == FrameExchangeResponse.CanceledByClient)
-                                DisconnectFromPos(pPcPosStream, pTimeout, new JobCancellationTokenSource(),
-                                        pConnectionType)
-                                    .Wait();
-                        }
+                        // After a client cancel the terminal is told by an Eot to end the session,
+                        // with or without a handler, before the stream is disposed.
+                        OnTransactionResult?.Invoke(this, posResult);
+                        if (responseJob.Result.Item1 == FrameExchangeResponse.CanceledByClient)
+                            DisconnectFromPos(pPcPosStream, pTimeout, new JobCancellationTokenSource(),
+                                    pConnectionType)
+                                .Wait();
 
                         pPcPosStream.Dispose();
                         // Unlike the earlier failures, this one also returns the failure result to
@@ -394,14 +390,11 @@ namespace PcPosDll
                         {
                             CardInfo = ""
                         };
-                        if (OnCardInfoResult != null)
-                        {
-                            OnCardInfoResult.Invoke(this, posResult);
-                            if (responseJob.Result.Item1 == FrameExchangeResponse.CanceledByClient)
-                                DisconnectFromPos(pPcPosStream, pTimeout, new JobCancellationTokenSource(),
-                                        pConnectionType)
-                                    .Wait();
-                        }
+                        OnCardInfoResult?.Invoke(this, posResult);
+                        if (responseJob.Result.Item1 == FrameExchangeResponse.CanceledByClient)
+                            DisconnectFromPos(pPcPosStream, pTimeout, new JobCancellationTokenSource(),
+                                    pConnectionType)
+                                .Wait();
 
                         pPcPosStream.Dispose();
                         return new Tuple<FrameExchangeResponse, PosCardInfoResult>(responseJob.Result.Item1, posResult);
@@ -491,14 +484,11 @@ namespace PcPosDll
                         {
                             PcPosStatusCode = (int)recieveJob.Result.Item1
                         };
-                        if (OnLogResult != null)
-                        {
-                            OnLogResult.Invoke(this, posLogResult);
-                            if (recieveJob.Result.Item1 == FrameExchangeResponse.CanceledByClient)
-                                DisconnectFromPos(pPcPosStream, pTimeout, new JobCancellationTokenSource(),
-                                        pConnectionType)
-                                    .Wait();
-                        }
+                        OnLogResult?.Invoke(this, posLogResult);
+                        if (recieveJob.Result.Item1 == FrameExchangeResponse.CanceledByClient)
+                            DisconnectFromPos(pPcPosStream, pTimeout, new JobCancellationTokenSource(),
+                                    pConnectionType)
+                                .Wait();
 
                         pPcPosStream.Dispose();
                         return new Tuple<FrameExchangeResponse, List<PosLogResult>>(recieveJob.Result.Item1, tLogs);
@@ -529,7 +519,7 @@ namespace PcPosDll
         }
 
         /// <summary>
-        /// Only sets the disposed flag; no stream or job owned by this class is released.
+        /// Releases the frame transport's TCP connection or serial port; no job is stopped.
         /// </summary>
         public void Dispose()
         {
@@ -542,6 +532,7 @@ namespace PcPosDll
             if (_disposed)
                 return;
 
+            P3500.Dispose();
             _disposed = true;
         }
 

@@ -105,6 +105,9 @@ namespace PcPosDll
                         // field.
                         var devicesEnumerator = Encoding.UTF8.GetString(searchJob.Result ?? new byte[0]).Split(':')
                             .GetEnumerator();
+                        // Each datagram fills a fresh device, so a shorter one keeps no field of
+                        // the one before.
+                        deviceGroup = new PosDevice();
                         foreach (var info in deviceGroup.GetType().GetProperties())
                         {
                             if (!devicesEnumerator.MoveNext()) break;
@@ -194,8 +197,8 @@ namespace PcPosDll
                         delegate(PosDevice devices)
                         {
                             // Exact, case-sensitive match. A device whose MerchantName is null
-                            // throws here.
-                            return devices.MerchantName.Equals(convertedMerchantName);
+                            // does not match.
+                            return string.Equals(devices.MerchantName, convertedMerchantName);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -208,7 +211,7 @@ namespace PcPosDll
                     var findAll = pcPosPcDataRes.FindAll(
                         delegate(PosDevice devices)
                         {
-                            return devices.MerchantName.Equals(convertedMerchantName);
+                            return string.Equals(devices.MerchantName, convertedMerchantName);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -252,7 +255,7 @@ namespace PcPosDll
                         {
                             // Compares against the IpAdress text exactly as the device sent it, so
                             // the address must be written the same way.
-                            return devices.IpAdress.Equals(ip);
+                            return string.Equals(devices.IpAdress, ip);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -264,7 +267,7 @@ namespace PcPosDll
                     var findAll = pcPosPcDataRes.FindAll(
                         delegate(PosDevice devices)
                         {
-                            return devices.IpAdress.Equals(ip);
+                            return string.Equals(devices.IpAdress, ip);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -290,7 +293,7 @@ namespace PcPosDll
                     var findAll = pcPosPcDataRes.FindAll(
                         delegate(PosDevice devices)
                         {
-                            return devices.TerminalId.Equals(terminalId);
+                            return string.Equals(devices.TerminalId, terminalId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -302,7 +305,7 @@ namespace PcPosDll
                     var findAll = pcPosPcDataRes.FindAll(
                         delegate(PosDevice devices)
                         {
-                            return devices.TerminalId.Equals(terminalId);
+                            return string.Equals(devices.TerminalId, terminalId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -328,7 +331,7 @@ namespace PcPosDll
                     var findAll = pcPosPcDataRes.FindAll(
                         delegate(PosDevice devices)
                         {
-                            return devices.MerchantId.Equals(merchantId);
+                            return string.Equals(devices.MerchantId, merchantId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -340,7 +343,7 @@ namespace PcPosDll
                     var findAll = pcPosPcDataRes.FindAll(
                         delegate(PosDevice devices)
                         {
-                            return devices.MerchantId.Equals(merchantId);
+                            return string.Equals(devices.MerchantId, merchantId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));

@@ -33,6 +33,8 @@ namespace PcPosDll
         {
             if (disposed)
                 return;
+            Connection?.Close();
+            SerialComm?.Close();
             disposed = true;
         }
         #endregion
@@ -73,7 +75,7 @@ namespace PcPosDll
                             {
                                 IsHnadShakeOn = true;
                             }
-                            else if (!Encoding.ASCII.GetString(version.ToArray()).Equals("300"))
+                            else if (Encoding.ASCII.GetString(version.ToArray()).Equals("300"))
                             {
                                 IsHnadShakeOn = false;
                             }
@@ -86,19 +88,19 @@ namespace PcPosDll
                                 case (byte)0x06:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Ack, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 case (byte)0x15:
-                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Nack, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Nack, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 case (byte)0x03:
-                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Etx, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Etx, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 case (byte)0x02:
-                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Stx, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Stx, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 case (byte)0xF1:
-                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Inm, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Inm, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 case (byte)0x19:
-                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Request, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Request, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 case (byte)0x1A:
-                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 case (byte)0x04:
-                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Eot, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                                    return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Eot, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 default:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unkonwn, new byte[0]);
                             }
@@ -274,7 +276,7 @@ namespace PcPosDll
                             }
                             else if (ConnectSerialJob.IsTimeOut)
                             {
-                                ;
+                                SerialComm?.Close();
                             }
                         }
                     }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -24,10 +25,19 @@ namespace PcPosDll.Tests
             var device = Assert.Single(discovery.SearchPcPos(port, 2500).Result);
             Assert.Equal(("Shop ۱۲", "127.0.0.1", terminal.TcpPort.ToString(), terminal.TerminalId, terminal.MerchantId),
                 (device.MerchantName, device.IpAdress, device.Port, device.TerminalId, device.MerchantId));
-            Assert.Single(discovery.SearchPcPosByMerchantName(port, 1500, "Shop 12").Result);
-            Assert.Single(discovery.SearchPcPosByIp(port, 1500, "127.0.0.1").Result);
-            Assert.Single(discovery.SearchPcPosByTerminalId(port, 1500, terminal.TerminalId).Result);
-            Assert.Single(discovery.SearchPcPosByMerchantId(port, 1500, terminal.MerchantId).Result);
+
+            // A one-field datagram from another sender leaves the filtered fields unset.
+            using var stranger = new UdpClient();
+            IEnumerable<PosDevice> WithShortDatagram(Job<IEnumerable<PosDevice>> search)
+            {
+                Thread.Sleep(200);
+                stranger.Send(new[] { (byte)'X' }, 1, new IPEndPoint(IPAddress.Loopback, port));
+                return search.Result;
+            }
+            Assert.Single(WithShortDatagram(discovery.SearchPcPosByMerchantName(port, 1500, "Shop 12")));
+            Assert.Single(WithShortDatagram(discovery.SearchPcPosByIp(port, 1500, "127.0.0.1")));
+            Assert.Single(WithShortDatagram(discovery.SearchPcPosByTerminalId(port, 1500, terminal.TerminalId)));
+            Assert.Single(WithShortDatagram(discovery.SearchPcPosByMerchantId(port, 1500, terminal.MerchantId)));
             Assert.Empty(discovery.SearchPcPosByTerminalId(port, 1500, "99999999").Result);
 
             var watch = Stopwatch.StartNew();

@@ -73,6 +73,8 @@ namespace PcPosDll.Tests
             Assert.Equal(" 11" + "2" + "01" + "10012040", pos.Field1);
             Assert.True(pos.SetMultiMerchantsData(one, MultiMerchantMode.AmountNew));
             Assert.Equal(" 20" + "3" + "01" + "10012000000000040", pos.Field1);
+            Assert.False(pos.SetMultiMerchantsData(new List<MultiMerchantPosDevider> { new MultiMerchantPosDevider { Index = 0, Value = "40" } }, MultiMerchantMode.AmountNew));
+            Assert.Equal(" 20" + "3" + "01" + "10012000000000040", pos.Field1);
             Assert.Throws<ArgumentOutOfRangeException>(() => pos.SetMultiMerchantsData(one, (MultiMerchantMode)9));
         }
     }

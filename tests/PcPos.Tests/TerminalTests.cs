@@ -150,6 +150,16 @@ namespace PcPosDll.Tests
             var requests = _terminal.CardInfoRequests;
             Thread.Sleep(2000);
             Assert.Equal(requests, _terminal.CardInfoRequests);
+
+            var unset = new PcPosBusiness { RetryTimeOut = new[] { 2000 }, ResponseTimeout = new[] { 500, 500, 500 } };
+            var polled = new ManualResetEventSlim();
+            unset.OnCardInfoResult += (s, e) => polled.Set();
+            unset.StartGettingCardInfo(); // each poll fails until the address is set
+            Thread.Sleep(100);
+            unset.Ip = "127.0.0.1";
+            unset.Port = _terminal.TcpPort;
+            Assert.True(polled.Wait(5000));
+            unset.StopGettingCardInfo();
         }
 
         [Fact]
@@ -174,6 +184,15 @@ namespace PcPosDll.Tests
             Assert.Equal(refused.TransactionNo, failed.Logs[0].TransactionNo);
             Assert.All(failed.Logs, l => Assert.NotEqual("00", l.ResponseCode));
             Assert.Equal(failed.Logs.Count, reported.Logs.Count);
+
+            var unset = new PcPosBusiness();
+            PosLogsResult failure = null;
+            PosResult sale = null;
+            unset.OnLogResult += (s, e) => failure = e;
+            unset.OnSaleResult += (s, e) => sale = e;
+            Assert.Null(unset.AsyncLastTransactions().Result);
+            Assert.Equal(5, failure.PcPosStatusCode);
+            Assert.Null(sale);
         }
 
         [Fact]
@@ -216,6 +235,11 @@ namespace PcPosDll.Tests
 
             Assert.Equal(4, pos.AsyncSaleTransaction().Result.PcPosStatusCode);
             Assert.Equal(new[] { 4 }, statuses);
+
+            var message = new PcPosMessage();
+            var stream = message.Connect(null, new IPEndPoint(IPAddress.Loopback, _terminal.TcpPort), new[] { 2000 }, new JobCancellationTokenSource(), PcPosConnectionType.Lan).Result.Item2;
+            message.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => stream.Write(new byte[0], 0, 0));
         }
     }
 }
