@@ -1280,8 +1280,11 @@ namespace PcPosDll
                         _isWaitingForTransaction = true;
                         AutoResetEvent.WaitOne(timeOut);
                         // After the wait polling resumes, even if no transaction result arrived in
-                        // time, unless StopGettingCardInfo cleared the transaction flag meanwhile.
-                        _isWaitingForCardInfo = _isWaitingForTransaction;
+                        // time, unless StopGettingCardInfo cleared the transaction flag meanwhile:
+                        // then this loop ends and leaves the flags to a loop started since.
+                        if (!_isWaitingForTransaction)
+                            break;
+                        _isWaitingForCardInfo = true;
                         _isWaitingForTransaction = false;
                     }
             }, nameof(AsyncCardInfo));

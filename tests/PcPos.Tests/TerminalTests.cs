@@ -146,17 +146,23 @@ namespace PcPosDll.Tests
             pos.StartGettingCardInfo();
             Assert.True(tapped.Wait(5000));
             Thread.Sleep(500);
-            pos.StopGettingCardInfo();
-            var requests = _terminal.CardInfoRequests;
-            Thread.Sleep(2000);
-            Assert.Equal(requests, _terminal.CardInfoRequests);
+            pos.StopGettingCardInfo(); // while the loop waits for a sale after the tap
 
+            // A loop started meanwhile polls on through failures, first with no address, then with
+            // nothing listening, past the end of the stopped loop's wait.
+            var requests = _terminal.CardInfoRequests;
             var unset = new PcPosBusiness { RetryTimeOut = new[] { 2000 }, ResponseTimeout = new[] { 500, 500, 500 } };
             var polled = new ManualResetEventSlim();
             unset.OnCardInfoResult += (s, e) => polled.Set();
-            unset.StartGettingCardInfo(); // each poll fails until the address is set
+            unset.StartGettingCardInfo();
             Thread.Sleep(100);
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
             unset.Ip = "127.0.0.1";
+            unset.Port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            Thread.Sleep(2000);
+            Assert.Equal(requests, _terminal.CardInfoRequests);
             unset.Port = _terminal.TcpPort;
             Assert.True(polled.Wait(5000));
             unset.StopGettingCardInfo();
