@@ -83,7 +83,6 @@ namespace PcPosDll
             {
                 try
                 {
-                    var deviceGroup = new PosDevice();
                     _searchClient =
                         new UdpClient(new IPEndPoint(IPAddress.Any, port));
                     while (true)
@@ -107,7 +106,7 @@ namespace PcPosDll
                             .GetEnumerator();
                         // Each datagram fills a fresh device, so a shorter one keeps no field of
                         // the one before.
-                        deviceGroup = new PosDevice();
+                        var deviceGroup = new PosDevice();
                         foreach (var info in deviceGroup.GetType().GetProperties())
                         {
                             if (!devicesEnumerator.MoveNext()) break;
@@ -116,8 +115,7 @@ namespace PcPosDll
                             info.SetValue(deviceGroup, devicesEnumerator.Current ?? "127.0.0.1");
                         }
 
-                        // A copy is stored so later datagrams, which overwrite deviceGroup, do not
-                        // change entries already added.
+                        // A copy of this datagram's device is stored.
                         searchResult.Add(new PosDevice
                         {
                             Header = deviceGroup.Header,
