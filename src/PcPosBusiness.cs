@@ -910,12 +910,12 @@ namespace PcPosDll
                         // "03000000005000", then "07000000002500". An index or count above 99 is
                         // not cut down, so that part takes three or more characters and the rest
                         // of the layout shifts.
-                        result += string.Format("{0," + 2 + ":00}", multiMerchantValue.Count);
+                        result += string.Format("{0,2:00}", multiMerchantValue.Count);
                         foreach (var mmpd in multiMerchantValue)
                         {
                             var tempResult = new StringBuilder();
                             // "{0,2:00}" pads to two digits: 7 becomes "07", and 123 stays "123".
-                            tempResult.Append(string.Format("{0," + 2 + ":00}", mmpd.Index));
+                            tempResult.Append(string.Format("{0,2:00}", mmpd.Index));
                             // A value longer than 12 characters is not truncated by PadLeft, so a
                             // field can come out longer than the fixed width.
                             tempResult.Append(mmpd.Value.PadLeft(12, '0'));
@@ -928,11 +928,11 @@ namespace PcPosDll
                     // two-digit percentage: (3, "40") gives "0340".
                     case MultiMerchantMode.PercentOld:
                         result = result + Convert.ToByte(MultiMerchantMode.PercentOld);
-                        result += string.Format("{0," + 2 + ":00}", multiMerchantValue.Count);
+                        result += string.Format("{0,2:00}", multiMerchantValue.Count);
                         foreach (var mmpd in multiMerchantValue)
                         {
                             var tempResult = new StringBuilder();
-                            tempResult.Append(string.Format("{0," + 2 + ":00}", mmpd.Index));
+                            tempResult.Append(string.Format("{0,2:00}", mmpd.Index));
                             // A percentage of 100 is three characters and is not cut down, so only
                             // values of 0 to 99 keep this two-digit slot.
                             tempResult.Append(mmpd.Value.PadLeft(2, '0'));
@@ -945,13 +945,13 @@ namespace PcPosDll
                     // percentage: (12, "40") gives "10012040".
                     case MultiMerchantMode.PercentNew:
                         result = result + Convert.ToByte(MultiMerchantMode.PercentNew);
-                        result += string.Format("{0," + 2 + ":00}", multiMerchantValue.Count);
+                        result += string.Format("{0,2:00}", multiMerchantValue.Count);
                         foreach (var mmpd in multiMerchantValue)
                         {
                             var tempResult = new StringBuilder();
                             tempResult.Append("1");
                             // "{0,4:0000}" pads the index to four digits: 12 becomes "0012".
-                            tempResult.Append(string.Format("{0," + 4 + ":0000}", mmpd.Index));
+                            tempResult.Append(string.Format("{0,4:0000}", mmpd.Index));
                             tempResult.Append(mmpd.Value.PadLeft(3, '0'));
                             result += tempResult.ToString();
                         }
@@ -962,12 +962,12 @@ namespace PcPosDll
                     // (12, "5000") gives "10012000000005000".
                     case MultiMerchantMode.AmountNew:
                         result = result + Convert.ToByte(MultiMerchantMode.AmountNew);
-                        result += string.Format("{0," + 2 + ":00}", multiMerchantValue.Count);
+                        result += string.Format("{0,2:00}", multiMerchantValue.Count);
                         foreach (var mmpd in multiMerchantValue)
                         {
                             var tempResult = new StringBuilder();
                             tempResult.Append("1");
-                            tempResult.Append(string.Format("{0," + 4 + ":0000}", mmpd.Index));
+                            tempResult.Append(string.Format("{0,4:0000}", mmpd.Index));
                             tempResult.Append(mmpd.Value.PadLeft(12, '0'));
                             result += tempResult.ToString();
                         }
@@ -1141,7 +1141,6 @@ namespace PcPosDll
                 // The bitmap is reset after every request so the next request starts from an empty
                 // bitmap.
                 _posCommand.SaleDetailes.BitMap = 0;
-                var status = saleTransaction.Result.Item1;
                 _isInProgress = false;
                 return saleTransaction.Result.Item2;
             }
@@ -1210,7 +1209,6 @@ namespace PcPosDll
 
                     saleTransaction.Wait();
                     _posCommand.SaleDetailes.BitMap = 0;
-                    var status = saleTransaction.Result.Item1;
                     _isInProgress = false;
                     // Signalling happens after the flag is cleared, so a card-info loop woken here
                     // can start the next sale straight away.
@@ -1397,7 +1395,6 @@ namespace PcPosDll
                 var cardInfoTransaction = _posCommand.RequestCardInfo(connectTo.Result.Item2, _responseTimeOut, _cancelTransaction, ConnectionType);
                 cardInfoTransaction.Wait();
                 _posCommand.SaleDetailes.BitMap = 0;
-                var status = cardInfoTransaction.Result.Item1;
                 return cardInfoTransaction.Result.Item2;
             }
             catch (Exception ex)
@@ -1445,7 +1442,6 @@ namespace PcPosDll
                     var cardInfoTransaction = _posCommand.RequestCardInfo(connectTo.Result.Item2, _responseTimeOut, _cancelTransaction, ConnectionType);
                     cardInfoTransaction.Wait();
                     _posCommand.SaleDetailes.BitMap = 0;
-                    var status = cardInfoTransaction.Result.Item1;
                     return cardInfoTransaction.Result.Item2;
                 }
                 catch (Exception ex)
@@ -1507,7 +1503,6 @@ namespace PcPosDll
                 var billTransaction = _posCommand.RequestTransaction(connectTo.Result.Item2, new[] { 180000, 5000, 5000 }, _cancelTransaction, ConnectionType);
                 billTransaction.Wait();
                 _posCommand.SaleDetailes.BitMap = 0;
-                var status = billTransaction.Result.Item1;
                 _isInProgress = false;
                 return billTransaction.Result.Item2;
             }
@@ -1569,7 +1564,6 @@ namespace PcPosDll
                     var billTransaction = _posCommand.RequestTransaction(connectTo.Result.Item2, _responseTimeOut, _cancelTransaction, ConnectionType);
                     billTransaction.Wait();
                     _posCommand.SaleDetailes.BitMap = 0;
-                    var status = billTransaction.Result.Item1;
                     _isInProgress = false;
                     return billTransaction.Result.Item2;
                 }
@@ -1638,7 +1632,6 @@ namespace PcPosDll
                 var inquiriedIdentifiedTransaction = _posCommand.RequestTransaction(connectTo.Result.Item2, new[] { 180000, 5000, 5000 }, _cancelTransaction, ConnectionType);
                 inquiriedIdentifiedTransaction.Wait();
                 _posCommand.SaleDetailes.BitMap = 0;
-                var status = inquiriedIdentifiedTransaction.Result.Item1;
                 _isInProgress = false;
                 return inquiriedIdentifiedTransaction.Result.Item2;
             }
@@ -1698,7 +1691,6 @@ namespace PcPosDll
                     var inquiriedIdentifiedTransaction = _posCommand.RequestTransaction(connectTo.Result.Item2, _responseTimeOut, _cancelTransaction, ConnectionType);
                     inquiriedIdentifiedTransaction.Wait();
                     _posCommand.SaleDetailes.BitMap = 0;
-                    var status = inquiriedIdentifiedTransaction.Result.Item1;
                     _isInProgress = false;
                     return inquiriedIdentifiedTransaction.Result.Item2;
                 }
@@ -1767,7 +1759,6 @@ namespace PcPosDll
                 var governmentInquiriedIdentifiedTransaction = _posCommand.RequestTransaction(connectTo.Result.Item2, new[] { 180000, 5000, 5000 }, _cancelTransaction, ConnectionType);
                 governmentInquiriedIdentifiedTransaction.Wait();
                 _posCommand.SaleDetailes.BitMap = 0;
-                var status = governmentInquiriedIdentifiedTransaction.Result.Item1;
                 _isInProgress = false;
                 return governmentInquiriedIdentifiedTransaction.Result.Item2;
             }
@@ -1827,7 +1818,6 @@ namespace PcPosDll
                     var inquiriedIdentifiedTransaction = _posCommand.RequestTransaction(connectTo.Result.Item2, _responseTimeOut, _cancelTransaction, ConnectionType);
                     inquiriedIdentifiedTransaction.Wait();
                     _posCommand.SaleDetailes.BitMap = 0;
-                    var status = inquiriedIdentifiedTransaction.Result.Item1;
                     _isInProgress = false;
                     return inquiriedIdentifiedTransaction.Result.Item2;
                 }
