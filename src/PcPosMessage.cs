@@ -81,25 +81,24 @@ namespace PcPosDll
                             }
 
                             List<byte> packetType = temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version, FramePduLen.PacketType);
-                            temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray();
 
                             switch ((byte)packetType.ToArray().GetValue(0))
                             {
-                                case (byte)0x06:
+                                case (byte)PacketType.Ack:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Ack, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
-                                case (byte)0x15:
+                                case (byte)PacketType.Nack:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Nack, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
-                                case (byte)0x03:
+                                case (byte)PacketType.Etx:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Etx, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
-                                case (byte)0x02:
+                                case (byte)PacketType.Stx:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Stx, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
-                                case (byte)0xF1:
+                                case (byte)PacketType.Inm:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Inm, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
-                                case (byte)0x19:
+                                case (byte)PacketType.Request:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Request, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
-                                case (byte)0x1A:
+                                case (byte)PacketType.Response:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
-                                case (byte)0x04:
+                                case (byte)PacketType.Eot:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Eot, temp.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
                                 default:
                                     return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unkonwn, new byte[0]);
@@ -121,13 +120,11 @@ namespace PcPosDll
         {
             try
             {
-                int BufferLen = Buffer.Length;
                 int CheckSum = 0;
-                for (int i = 0; i < BufferLen; i++)
-                    CheckSum = (byte)(CheckSum ^ (byte)Buffer.GetValue(i));
+                for (int i = 0; i < Buffer.Length; i++)
+                    CheckSum = (byte)(CheckSum ^ Buffer[i]);
 
-                CheckSum = (byte)(CheckSum ^ (byte)0x03);
-                CheckSum = CheckSum & 0xFF;
+                CheckSum = (byte)(CheckSum ^ 0x03);
                 return (byte)CheckSum;
             }
             catch (Exception)
@@ -169,7 +166,7 @@ namespace PcPosDll
                     byte[] enData = des.CreateEncryptor().TransformFinalBlock(temp.ToArray(), 0, temp.ToArray().Length);
 
                     ret.Add(0x02);
-                    ret.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + enData.Length).ToString().PadLeft(FramePduLen.Length, ' ')));
+                    ret.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.PacketType + enData.Length).ToString().PadLeft(FramePduLen.Length, ' ')));
                     ret.AddRange(Encoding.ASCII.GetBytes(version));
                     ret.Add((byte)type);
                     ret.AddRange(enData);
@@ -180,7 +177,7 @@ namespace PcPosDll
                 else if (version.Equals("000"))
                 {
                     ret.Add(0x02);
-                    ret.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + inBuffer.Length).ToString().PadLeft(FramePduLen.Length, ' ')));
+                    ret.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.PacketType + inBuffer.Length).ToString().PadLeft(FramePduLen.Length, ' ')));
                     ret.AddRange(Encoding.ASCII.GetBytes(version));
                     ret.Add((byte)type);
                     ret.AddRange(inBuffer);
@@ -191,7 +188,7 @@ namespace PcPosDll
                 else if (version.Equals("002"))
                 {
                     ret.Add(0x02);
-                    ret.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + inBuffer.Length).ToString().PadLeft(FramePduLen.Length, ' ')));
+                    ret.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.PacketType + inBuffer.Length).ToString().PadLeft(FramePduLen.Length, ' ')));
                     ret.AddRange(Encoding.ASCII.GetBytes("002"));
                     ret.Add((byte)type);
                     ret.AddRange(inBuffer);
