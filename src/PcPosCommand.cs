@@ -191,13 +191,13 @@ namespace PcPosDll
 
                     // A fresh token source is used so a cancelled session can still be closed
                     // properly.
-                    Job<Tuple<FrameExchangeResponse, byte[]>> SendACKPacket =
+                    Job<Tuple<FrameExchangeResponse, byte[]>> sendEotPacket =
                         P3500.Send(pPcPosStream, eotFrame, pTimeout, new JobCancellationTokenSource(), pConnectionType,
                             false);
-                    SendACKPacket.Wait();
+                    sendEotPacket.Wait();
 
 
-                    return SendACKPacket.Result.Item1;
+                    return sendEotPacket.Result.Item1;
                 }
                 catch (Exception ex)
                 {
@@ -417,7 +417,7 @@ namespace PcPosDll
                             ex.StackTrace, w);
                     throw;
                 }
-            }, "RequestTransaction");
+            }, "RequestCardInfo");
         }
 
 
@@ -515,7 +515,7 @@ namespace PcPosDll
                             ex.StackTrace, w);
                     throw;
                 }
-            }, "RequestTransaction");
+            }, "RequestTransactionV1");
         }
 
         /// <summary>
