@@ -89,8 +89,7 @@ namespace PcPosDll
                     {
                         // A new endpoint each time, because Receive overwrites it with the
                         // sender's address.
-                        var remoteEp = new IPEndPoint(IPAddress.Any, port);
-                        var currentIpPoint = remoteEp;
+                        var currentIpPoint = new IPEndPoint(IPAddress.Any, port);
                         var searchJob = Job.Run(() =>
                         {
                             return _searchClient.Receive(ref currentIpPoint);
@@ -102,29 +101,20 @@ namespace PcPosDll
                             break;
                         // A null payload becomes an empty string, which splits into one empty
                         // field.
-                        var devicesEnumerator = Encoding.UTF8.GetString(searchJob.Result ?? new byte[0]).Split(':')
+                        var fields = Encoding.UTF8.GetString(searchJob.Result ?? new byte[0]).Split(':')
                             .GetEnumerator();
                         // Each datagram fills a fresh device, so a shorter one keeps no field of
                         // the one before.
-                        var deviceGroup = new PosDevice();
-                        foreach (var info in deviceGroup.GetType().GetProperties())
+                        var device = new PosDevice();
+                        foreach (var info in device.GetType().GetProperties())
                         {
-                            if (!devicesEnumerator.MoveNext()) break;
+                            if (!fields.MoveNext()) break;
                             // Split never yields null elements, so the fallback address is never
                             // used.
-                            info.SetValue(deviceGroup, devicesEnumerator.Current ?? "127.0.0.1");
+                            info.SetValue(device, fields.Current ?? "127.0.0.1");
                         }
 
-                        // A copy of this datagram's device is stored.
-                        searchResult.Add(new PosDevice
-                        {
-                            Header = deviceGroup.Header,
-                            IpAdress = deviceGroup.IpAdress,
-                            MerchantId = deviceGroup.MerchantId,
-                            MerchantName = deviceGroup.MerchantName,
-                            Port = deviceGroup.Port,
-                            TerminalId = deviceGroup.TerminalId
-                        });
+                        searchResult.Add(device);
                     }
 
                     return searchResult.ToArray();
@@ -135,8 +125,7 @@ namespace PcPosDll
                         Utility.LogPcPos(
                             "Exception Message : " + ex.Message + "\r" +
                             ex.StackTrace, w);
-                    var pcPosPcDataRes = searchResult.ToArray();
-                    return pcPosPcDataRes;
+                    return searchResult.ToArray();
                 }
             }, "SearchPos");
         }
@@ -151,29 +140,29 @@ namespace PcPosDll
             _cancelSearch = new JobCancellationTokenSource();
             return Job.Run(() =>
             {
-                var pcPosPcDataRes = new List<PosDevice>();
+                var devices = new List<PosDevice>();
                 try
                 {
                     // Wait's result is ignored. A timeout is the normal end, and the devices
                     // collected so far are used.
-                    SearchPos(port, pcPosPcDataRes, _cancelSearch).Wait(timeOut);
-                    OnSearchPcPos?.Invoke(this, Utility.Distinct(pcPosPcDataRes));
+                    SearchPos(port, devices, _cancelSearch).Wait(timeOut);
+                    OnSearchPcPos?.Invoke(this, Utility.Distinct(devices));
 
                     CleanSearchOperation();
-                    return Utility.Distinct(pcPosPcDataRes);
+                    return Utility.Distinct(devices);
                 }
                 catch (Exception ex)
                 {
                     // Only this overload cancels the inner search on error. The others clean up
                     // without cancelling.
                     _cancelSearch.Cancel();
-                    OnSearchPcPos?.Invoke(this, Utility.Distinct(pcPosPcDataRes));
+                    OnSearchPcPos?.Invoke(this, Utility.Distinct(devices));
                     CleanSearchOperation();
                     using (StreamWriter w = File.AppendText(_logPath))
                         Utility.LogPcPos(
                             "Exception Message : " + ex.Message + "\r" +
                             ex.StackTrace, w);
-                    return Utility.Distinct(pcPosPcDataRes);
+                    return Utility.Distinct(devices);
                 }
             }, "SearchPcPos");
         }
@@ -187,16 +176,16 @@ namespace PcPosDll
             _cancelSearch = new JobCancellationTokenSource();
             return Job.Run(() =>
             {
-                var pcPosPcDataRes = new List<PosDevice>();
+                var devices = new List<PosDevice>();
                 try
                 {
-                    SearchPos(port, pcPosPcDataRes, _cancelSearch).Wait(timeOut);
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    SearchPos(port, devices, _cancelSearch).Wait(timeOut);
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
                             // Exact, case-sensitive match. A device whose MerchantName is null
                             // does not match.
-                            return string.Equals(devices.MerchantName, convertedMerchantName);
+                            return string.Equals(device.MerchantName, convertedMerchantName);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -206,10 +195,10 @@ namespace PcPosDll
                 }
                 catch (Exception ex)
                 {
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
-                            return string.Equals(devices.MerchantName, convertedMerchantName);
+                            return string.Equals(device.MerchantName, convertedMerchantName);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -229,12 +218,12 @@ namespace PcPosDll
         /// </summary>
         private string ConvertEnToFaString(string merchantName)
         {
-            char[] resultChar = { '۰', '۱', '۲', '۳', '۴', '۵', '۶', '۷', '۸', '۹' };
-            char[] context = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
+            char[] persianDigits = { '۰', '۱', '۲', '۳', '۴', '۵', '۶', '۷', '۸', '۹' };
+            char[] latinDigits = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
             var merchantNameResult = merchantName;
-            foreach (var intGroupChar in context)
+            foreach (var digit in latinDigits)
                 merchantNameResult =
-                    merchantNameResult.Replace(intGroupChar, resultChar[Convert.ToInt32(intGroupChar) - 48]);
+                    merchantNameResult.Replace(digit, persianDigits[Convert.ToInt32(digit) - 48]);
 
             return merchantNameResult;
         }
@@ -244,16 +233,16 @@ namespace PcPosDll
             _cancelSearch = new JobCancellationTokenSource();
             return Job.Run(() =>
             {
-                var pcPosPcDataRes = new List<PosDevice>();
+                var devices = new List<PosDevice>();
                 try
                 {
-                    SearchPos(port, pcPosPcDataRes, _cancelSearch).Wait(timeOut);
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    SearchPos(port, devices, _cancelSearch).Wait(timeOut);
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
                             // Compares against the IpAdress text exactly as the device sent it, so
                             // the address must be written the same way.
-                            return string.Equals(devices.IpAdress, ip);
+                            return string.Equals(device.IpAdress, ip);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -262,10 +251,10 @@ namespace PcPosDll
                 }
                 catch (OperationCanceledException ex)
                 {
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
-                            return string.Equals(devices.IpAdress, ip);
+                            return string.Equals(device.IpAdress, ip);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -284,14 +273,14 @@ namespace PcPosDll
             _cancelSearch = new JobCancellationTokenSource();
             return Job.Run(() =>
             {
-                var pcPosPcDataRes = new List<PosDevice>();
+                var devices = new List<PosDevice>();
                 try
                 {
-                    SearchPos(port, pcPosPcDataRes, _cancelSearch).Wait(timeOut);
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    SearchPos(port, devices, _cancelSearch).Wait(timeOut);
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
-                            return string.Equals(devices.TerminalId, terminalId);
+                            return string.Equals(device.TerminalId, terminalId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -300,10 +289,10 @@ namespace PcPosDll
                 }
                 catch (OperationCanceledException ex)
                 {
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
-                            return string.Equals(devices.TerminalId, terminalId);
+                            return string.Equals(device.TerminalId, terminalId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -322,14 +311,14 @@ namespace PcPosDll
             _cancelSearch = new JobCancellationTokenSource();
             return Job.Run(() =>
             {
-                var pcPosPcDataRes = new List<PosDevice>();
+                var devices = new List<PosDevice>();
                 try
                 {
-                    SearchPos(port, pcPosPcDataRes, _cancelSearch).Wait(timeOut);
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    SearchPos(port, devices, _cancelSearch).Wait(timeOut);
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
-                            return string.Equals(devices.MerchantId, merchantId);
+                            return string.Equals(device.MerchantId, merchantId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
@@ -338,10 +327,10 @@ namespace PcPosDll
                 }
                 catch (OperationCanceledException ex)
                 {
-                    var findAll = pcPosPcDataRes.FindAll(
-                        delegate(PosDevice devices)
+                    var findAll = devices.FindAll(
+                        delegate(PosDevice device)
                         {
-                            return string.Equals(devices.MerchantId, merchantId);
+                            return string.Equals(device.MerchantId, merchantId);
                         }
                     );
                     OnSearchPcPos?.Invoke(this, Utility.Distinct(findAll));
