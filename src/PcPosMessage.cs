@@ -75,7 +75,7 @@ namespace PcPosDll
                             {
                                 IsHnadShakeOn = true;
                             }
-                            else if (Encoding.ASCII.GetString(version.ToArray()).Equals("300"))
+                            else
                             {
                                 IsHnadShakeOn = false;
                             }
