@@ -889,7 +889,6 @@ namespace PcPosDll
         public virtual bool SetMultiMerchantsData(List<MultiMerchantPosDevider> multiMerchantValue, MultiMerchantMode multiMerchantMode)
         {
             var result = "";
-            var valid = true;
             // The in-progress check comes first, so nothing is validated and Field1 keeps its old
             // value while a transaction runs.
             if (_isInProgress)
@@ -922,7 +921,6 @@ namespace PcPosDll
                             result += tempResult.ToString();
                         }
                         Field1 = result;
-                        valid = true;
                         break;
                     // PercentOld uses the same index layout as AmountOld, but each value is a
                     // two-digit percentage: (3, "40") gives "0340".
@@ -939,7 +937,6 @@ namespace PcPosDll
                             result += tempResult.ToString();
                         }
                         Field1 = result;
-                        valid = true;
                         break;
                     // In PercentNew each entry is "1", then a four-digit index, then a three-digit
                     // percentage: (12, "40") gives "10012040".
@@ -956,7 +953,6 @@ namespace PcPosDll
                             result += tempResult.ToString();
                         }
                         Field1 = result;
-                        valid = true;
                         break;
                     // AmountNew uses the PercentNew entry layout with a 12-digit amount instead:
                     // (12, "5000") gives "10012000000005000".
@@ -972,14 +968,13 @@ namespace PcPosDll
                             result += tempResult.ToString();
                         }
                         Field1 = result;
-                        valid = true;
                         break;
                     default:
                         // Any mode outside the four handled ones throws here. The catch below logs
                         // the exception and rethrows it.
                         throw new ArgumentOutOfRangeException(nameof(multiMerchantMode), multiMerchantMode, $"Parameter {nameof(multiMerchantMode)} is null or invalid,");
                 }
-                return valid;
+                return true;
             }
             catch (Exception ex)
             {
